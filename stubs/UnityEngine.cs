@@ -137,16 +137,7 @@ namespace UnityEngine
 
     public struct Vector2
     {
-        public float x;
-        public float y;
-
-        public Vector2(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-        }
-
-        public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 zero => default;
     }
 
     public struct Rect
@@ -165,20 +156,14 @@ namespace UnityEngine
         public float height { get; set; }
     }
 
+    /// <summary>
+    /// Padding and margins play no part in text rendering.
+    /// </summary>
     public class RectOffset
     {
         public RectOffset(int left, int right, int top, int bottom)
         {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
         }
-
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
     }
 
     public enum FontStyle

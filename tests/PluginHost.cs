@@ -95,7 +95,7 @@ namespace AutoSmeltInBag.Tests
         /// </summary>
         public void Begin(params (int id, int count, int inc)[] stacks)
         {
-            if (LDB.items == null) LoadTables();
+            if (LDB.recipes == null) LoadTables();
             var bag = new StorageComponent(stacks.Length + 4);
             for (int i = 0; i < stacks.Length; i++)
             {
