@@ -77,7 +77,7 @@ namespace AutoSmeltInBag
             EngineHost.PressKey(KeyCode.F9);
             PrintLines(EngineHost.RunFrame(plugin));
 
-            Heading("Click Magnet for iron ore and the master switch, one frame");
+            Heading("Click Magnet for iron ore and the master switch in one frame; the next frame");
             EngineHost.Click("Magnet");
             EngineHost.Click("总开关");
             EngineHost.RunFrame(plugin);
