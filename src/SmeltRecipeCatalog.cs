@@ -296,7 +296,12 @@ namespace AutoSmeltInBag
             {
                 return false;
             }
-            // Missing history or an option without recipe IDs counts as locked.
+            // The mock unlock-all flag counts every option as unlocked, even without history.
+            if (mockUnlockAll)
+            {
+                return true;
+            }
+            // Otherwise missing history or an option without recipe IDs counts as locked.
             if (history == null || option.RequiredRecipeIds == null || option.RequiredRecipeIds.Length == 0)
             {
                 return false;
