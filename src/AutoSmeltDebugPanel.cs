@@ -22,9 +22,9 @@ namespace AutoSmeltInBag
         private readonly AutoSmeltEngine _engine;
         /// <summary>
         /// Reused every frame as the target of telemetry.CopyLogs so that drawing does not allocate
-        /// a new list each frame; its capacity of 15 matches the count in the log header.
+        /// a new list each frame; its capacity matches the count in the log header.
         /// </summary>
-        private readonly List<TransactionLogEntry> _logBuffer = new List<TransactionLogEntry>(15);
+        private readonly List<TransactionLogEntry> _logBuffer = new List<TransactionLogEntry>(SmeltTelemetry.MaxLogEntries);
 
         /// <summary>
         /// The position persists between frames, while width and height are overwritten in every
@@ -384,12 +384,11 @@ namespace AutoSmeltInBag
             GUILayout.EndVertical();
 
             // ==========================================
-            // 块 4: 动态透明度正序日志滚动面板 (Transaction Log Panel)
+            // 块 4: 事务日志滚动面板 (Transaction Log Panel)
             // ==========================================
             GUILayout.BeginVertical(_sectionStyle);
             GUILayout.BeginHorizontal();
-            // The 15 here is a literal that matches the capacity of the log buffer.
-            GUILayout.Label($"<color=#7FD4FF>【4. 运行事务日志 (最近 {15} 条)】</color>", _headerStyle);
+            GUILayout.Label($"<color=#7FD4FF>【4. 运行事务日志 (最近 {SmeltTelemetry.MaxLogEntries} 条)】</color>", _headerStyle);
             GUILayout.FlexibleSpace();
             if (GUILayout.Button("清空日志", GUILayout.Width(72f)))
             {
