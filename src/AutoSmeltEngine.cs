@@ -328,16 +328,14 @@ namespace AutoSmeltInBag
                         // 2. 从背包尾部取出矿石，记录取出数量与其 inc
                         int taken = option.OreItemId;
                         int takenCount = option.InputCount;
-                        int takenInc = 0;
-                        package.TakeTailItems(ref taken, ref takenCount, out takenInc, false);
+                        package.TakeTailItems(ref taken, ref takenCount, out int takenInc, false);
                         // A short take is returned to the bag with its inc so no ore is lost.
                         if (takenCount < option.InputCount)
                         {
                             // 剩余不足一批：把已取出的塞回
                             if (takenCount > 0)
                             {
-                                int dummyInc = 0;
-                                package.AddItemStacked(option.OreItemId, takenCount, takenInc, out dummyInc);
+                                package.AddItemStacked(option.OreItemId, takenCount, takenInc, out _);
                             }
                             break;
                         }
@@ -346,11 +344,9 @@ namespace AutoSmeltInBag
                         int allottedInc = ComputeInheritedInc(takenInc, option.InputCount, option.OutputCount);
 
                         // 4. 放入产物成品；失败时先回退已入包产物，再退还矿石
-                        int putInCount = option.OutputCount;
-                        int putInInc = 0;
                         // Return value is the count actually stored; anything below a full batch
                         // triggers the rollback.
-                        int producedCount = package.AddItemStacked(option.OutputItemId, putInCount, allottedInc, out putInInc);
+                        int producedCount = package.AddItemStacked(option.OutputItemId, option.OutputCount, allottedInc, out _);
                         if (producedCount < option.OutputCount)
                         {
                             // Products already stored are taken back before the ore is returned,
@@ -358,13 +354,11 @@ namespace AutoSmeltInBag
                             if (producedCount > 0)
                             {
                                 int rmvProduct = option.OutputItemId;
-                                int rmvProductInc = 0;
                                 int rmvProductBackCount = producedCount;
-                                package.TakeTailItems(ref rmvProduct, ref rmvProductBackCount, out rmvProductInc, false);
+                                package.TakeTailItems(ref rmvProduct, ref rmvProductBackCount, out _, false);
                             }
 
-                            int backInc = 0;
-                            package.AddItemStacked(option.OreItemId, takenCount, takenInc, out backInc);
+                            package.AddItemStacked(option.OreItemId, takenCount, takenInc, out _);
 
                             _telemetry.AddLog("回滚", $"放入 {option.OutputName} 仅成功 {producedCount}/{option.OutputCount}，已完整退回 {takenCount}x{group.OreName} (inc={takenInc})");
                             break;
